@@ -78,6 +78,16 @@ namespace FXSearch.Tests
       }
     }
 
+    [Theory]
+    [InlineData("ctrl + shift + K", 6u, 0x4Bu)]
+    [InlineData("Alt+Win+F2", 9u, 0x71u)]
+    public void HotkeyTextGivesModifiersAndKey(string text, uint mods, uint vk)
+    {
+      object[] args = { text, 0u, 0u };
+      typeof(Popup).GetMethod("ParseHotkey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+      Assert.Equal(new object[] { mods, vk }, args.Skip(1));
+    }
+
     [Fact]
     public void TypingListsRankedMatchesOrSaysNoneMatch()
     {

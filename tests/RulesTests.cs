@@ -12,8 +12,8 @@ namespace FXSearch.Tests
     [Fact]
     public void RanksStartThenWordStartThenContiguousThenScatteredShorterFirst()
     {
-      Config.Fresh("V\tBig Lumen Ultra Red\nV\tUnblurred Glow\nV\tGaussian Blur\nV\tCrop\nV\tBlurry\nV\tCamera Blur\n");
-      Assert.Equal(new[] { "Blurry", "Camera Blur", "Gaussian Blur", "Unblurred Glow", "Big Lumen Ultra Red" },
+      Config.Fresh("V\tBlue Ramp\nV\tDeblurring Pass\nV\tGaussian Blur\nV\tCrop\nV\tBlurred Edges Glow\nV\tCamera Blur\n");
+      Assert.Equal(new[] { "Blurred Edges Glow", "Camera Blur", "Gaussian Blur", "Deblurring Pass", "Blue Ramp" },
         Names(Matcher.Search("BLUR", "all")));
     }
 
