@@ -11,10 +11,12 @@ namespace FXSearch.Tests
   static class Config
   {
     public static string Dir;
+    static string home;
 
     public static void Fresh(string effects, string state = null)
     {
-      string home = Path.Combine(Path.GetTempPath(), "fxsearch-" + Guid.NewGuid().ToString("N"));
+      if (home != null) Directory.Delete(home, true);
+      home = Path.Combine(Path.GetTempPath(), "fxsearch-" + Guid.NewGuid().ToString("N"));
       Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
       Dir = Path.Combine(home, "FXSearch");
       Directory.CreateDirectory(Dir);

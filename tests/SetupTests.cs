@@ -6,9 +6,14 @@ using Xunit;
 namespace FXSearch.Tests
 {
     // Runs FXSearchSetup.exe silent, as a user does.
-    public class SetupTests
+    public class SetupTests : IDisposable
     {
         readonly string home = Path.Combine(Path.GetTempPath(), "fxsetup-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(home, true);
+        }
 
         int Run(string args, out string stderr)
         {
