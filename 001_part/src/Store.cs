@@ -26,13 +26,14 @@ namespace FXSearch
 
     public static void LoadEffects(bool force)
     {
-      DateTime t = File.GetLastWriteTimeUtc(EffectsFile);
+      string file = EffectsFile;
+      DateTime t = File.GetLastWriteTimeUtc(file);
       if (!force && t == effectsTime) return;
       effectsTime = t;
       List<Effect> list = new List<Effect>();
-      if (File.Exists(EffectsFile))
+      if (File.Exists(file))
       {
-        foreach (string line in File.ReadAllLines(EffectsFile))
+        foreach (string line in File.ReadAllLines(file))
         {
           string[] p = line.Split('\t');
           if (p.Length >= 2 && p[1].Trim().Length > 0) list.Add(new Effect(p[0].Trim(), p[1].Trim()));
@@ -43,15 +44,16 @@ namespace FXSearch
 
     public static void LoadState()
     {
-      DateTime t = File.GetLastWriteTimeUtc(StateFile);
+      string file = StateFile;
+      DateTime t = File.GetLastWriteTimeUtc(file);
       if (t == stateTime) return;
       stateTime = t;
       Hotkey = "Ctrl+Space";
       CloseAfterApply = true;
       Favs = new List<string>();
       Recent = new List<string>();
-      if (!File.Exists(StateFile)) return;
-      foreach (string line in File.ReadAllLines(StateFile))
+      if (!File.Exists(file)) return;
+      foreach (string line in File.ReadAllLines(file))
       {
         int eq = line.IndexOf('=');
         if (eq < 0) continue;
