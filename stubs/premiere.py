@@ -12,7 +12,7 @@ import subprocess
 import sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-HELPER = os.path.join(HERE, "..", "001_part", "bin", "Debug", "net48", "FXSearchHelper.exe")
+HELPER = os.path.join(HERE, "..", "src", "FXSearch", "bin", "Debug", "net48", "FXSearchHelper.exe")
 
 
 def answer(parts, effects, clips):
