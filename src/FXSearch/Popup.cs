@@ -150,9 +150,9 @@ namespace FXSearch
     {
       base.OnHandleCreated(e);
       // DWMWA_WINDOW_CORNER_PREFERENCE = DWMWCP_DONOTROUND
-      try { int on = 1; Native.DwmSetWindowAttribute(Handle, 33, ref on, 4); } catch { }
+      try { int corner = 1; Native.DwmSetWindowAttribute(Handle, 33, ref corner, 4); } catch { }
       // DWMWA_BORDER_COLOR = DWMWA_COLOR_NONE
-      try { int corner = -2; Native.DwmSetWindowAttribute(Handle, 34, ref corner, 4); } catch { }
+      try { int color = -2; Native.DwmSetWindowAttribute(Handle, 34, ref color, 4); } catch { }
       ApplyShape();
     }
 
