@@ -202,7 +202,7 @@ namespace FXSearch
     static void ParseHotkey(string text, out uint mods, out uint vk)
     {
       mods = 0;
-      vk = 0x20;
+      vk = (uint)Keys.Space;
       foreach (string part in text.Split('+'))
       {
         string p = part.Trim().ToLowerInvariant();
