@@ -506,9 +506,8 @@ namespace FXSearch
 
       if (Height > BarH) using (Pen pen = new Pen(Theme.Divider)) g.DrawLine(pen, 0, BarH, Width, BarH);
 
-      float sw = Stroke;
-      using (Pen pen = new Pen(Theme.Blue, sw))
-      using (GraphicsPath path = Theme.Round(new RectangleF(sw / 2, sw / 2, Width - sw, Height - sw), Rad - sw / 2))
+      using (Pen pen = new Pen(Theme.Blue, Stroke))
+      using (GraphicsPath path = Theme.Round(new RectangleF(Stroke / 2, Stroke / 2, Width - Stroke, Height - Stroke), Rad - Stroke / 2))
         g.DrawPath(pen, path);
     }
 
